@@ -1331,6 +1331,8 @@ namespace PeldeBex.Baggi
                     e.m_queued.enabled = false;
                     e.m_noteleport.enabled = false;
                     e.m_food.enabled = false;
+                    // A lock mark left by an item that has gone is taken off.
+                    LockMark.Show(e, false);
                     // Tooltip texts are rewritten only when the cell's content changed.
                     if (c.Changed(null))
                     {
