@@ -103,6 +103,7 @@ namespace Baggi.Tests
             string last = After(o, "show", 3);
             Assert.Contains("row 0: Raspberry x9 (locked) | .", last);
             Assert.Contains("1       (empty)", last);
+            Assert.DoesNotContain("(lock mark)", last);
         }
 
         [Fact]
@@ -232,6 +233,24 @@ namespace Baggi.Tests
             o = g.Play("", "show");
             Assert.Contains("Baggi is off: moved 1 item(s) out of its slots into the bag.", o);
             Assert.Contains("row 0: HelmetLeather (worn) |", o);
+        }
+
+        /// <summary>The only world started inside the test process: it breaks the HUD under the running plug-in.</summary>
+        [Fact]
+        public void J11_PanelFailureTurnsSlotsOffAndReleases()
+        {
+            using var g = new GameRun();
+            var w = StandIn.World.Start(g.Folder, false, new string[0]);
+            StandIn.Actions.Do(w, "give HelmetLeather");
+            StandIn.Actions.Do(w, "use 0 0");
+            // The hotkey bar's cell loses its picture, so the quick bar cannot be built again.
+            var prefab = Hud.instance.GetComponentInChildren<HotkeyBar>().m_elementPrefab;
+            UnityEngine.Object.Destroy(prefab.transform.Find("icon").gameObject);
+            string o = StandIn.Actions.Do(w, "frames 1") + StandIn.Actions.Do(w, "set Keys.QuickSlot1 F") + StandIn.Actions.Do(w, "frames 2") + StandIn.Actions.Show(w);
+            Assert.Contains("The slot panel failed, so Baggi stops holding items in slots this session.", o);
+            Assert.Contains("message Center: Baggi's gear slots stopped working. Your slot items are back in the bag.", o);
+            Assert.Contains("row 0: HelmetLeather (worn) |", o);
+            Assert.Contains("storage=False", StandIn.Actions.Do(w, "call Describe"));
         }
 
         [Fact]
