@@ -119,19 +119,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
-            if (type == typeof(RectTransform) && !(transform is RectTransform))
-            {
-                var old = transform;
-                var rt = new RectTransform { gameObject = this };
-                rt.localPosition = old.localPosition;
-                rt.localScale = old.localScale;
-                rt._parent = old._parent;
-                rt._children.AddRange(old._children);
-                foreach (var child in rt._children) child._parent = rt;
-                if (old._parent != null) old._parent._children[old._parent._children.IndexOf(old)] = rt;
-                components[0] = rt;
-                return rt;
-            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
@@ -206,8 +193,6 @@ namespace UnityEngine
 
         public virtual Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
         public Transform parent => _parent;
-        public int childCount => _children.Count;
-        public Transform GetChild(int i) => _children[i];
         public IEnumerator GetEnumerator() => new List<Transform>(_children).GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)

@@ -38,7 +38,6 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) { Readable(); pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) { Readable(); return pixels[y * width + x]; }
 
         public Color32[] GetPixels32()
         {
