@@ -67,17 +67,18 @@ namespace Baggi.Tests
         {
             using var g = new GameRun();
             string o = g.Play("", Lines("give HelmetLeather", "use 0 0", Repeat(32, "give AxeStone"), "open", "frames 15", "show",
-                "close", "open", "call PanelRecalled", "set Display.PanelOffsetX -40", "frames 3", "call PanelPlacement", "chest mine", "chestsort"));
+                "set Display.PanelOffsetX -40", "frames 3", "call PanelPlacement", "chest mine", "chestsort"));
             string show = After(o, "show");
             Assert.Contains("Panel: Block at 1.00 beside the bag PanelScreenRect = [1302, 728, 234, 292, 0]", show);
             Assert.Contains("Head    HelmetLeather (worn) text=\"\" topic=\"$item_helmetleather\"", show);
             Assert.Contains("Chest   (hint) text=\"\" topic=\"Chest slot\"", show);
             Assert.Contains("1       (empty) text=\"9\" topic=\"Quick slot 9\"", show);
             Assert.Contains("note: Bag short by 1 to remove Baggi", show);
-            Assert.Contains("PanelRecalled = True", o);
-            Assert.True(File.Exists(Path.Combine(g.Folder, "BepInEx", "cache", "PeldeBex.Baggi.restspots.txt")));
             Assert.Contains("PanelPlacement = Block at 1.00 beside the bag, nudged", o);
             Assert.DoesNotContain("not shown", After(o, "chestsort"));
+            // The next start recalls the spot from the cache file.
+            g.Configure("PanelOffsetX", "0");
+            Assert.Contains("PanelRecalled = True", g.Play("", "open", "call PanelRecalled"));
 
             using var small = new GameRun();
             o = small.Play("--screen 800x1080", "open", "call PanelPlacement", "chest mine 8 4", "call PanelPlacement");
