@@ -105,7 +105,7 @@ namespace StandIn
             if (a[1] == "slot")
             {
                 int slot = SlotIndex(a[2]);
-                var f = (float[])((MethodInfo)Api("IconScreenRect")).Invoke(null, new object[] { slot });
+                var f = (float[])Invoke("IconScreenRect", slot);
                 target = new Rect(f[0], f[1], f[2], f[3]);
             }
             else
@@ -168,6 +168,8 @@ namespace StandIn
                 ?? type.GetProperty(name, BindingFlags.Public | BindingFlags.Static)
                 ?? throw new ArgumentException("BaggiControl has no " + name);
         }
+
+        private static object Invoke(string name, params object[] args) => ((MethodInfo)Api(name)).Invoke(null, args);
 
         private static string Call(World w, string[] a)
         {
@@ -240,13 +242,13 @@ namespace StandIn
                 sb.AppendLine("Panel: " + (panel.gameObject.activeSelf ? Property("PanelPlacement") : "hidden") + " " + Call(w, new[] { "call", "PanelScreenRect" }));
                 for (int s = 0; s < SlotNames.Length; s++)
                 {
-                    var item = (ItemDrop.ItemData)((MethodInfo)Api("SlotItem")).Invoke(null, new object[] { s });
-                    var icon = (float[])((MethodInfo)Api("IconScreenRect")).Invoke(null, new object[] { s });
+                    var item = (ItemDrop.ItemData)Invoke("SlotItem", s);
+                    var icon = (float[])Invoke("IconScreenRect", s);
                     var cell = panel.GetComponentsInChildren<InventoryElement>(true).FirstOrDefault(e => Near(e.m_icon, icon));
                     bool mark = cell != null && cell.transform.Find("BaggiLock") is Transform l && l.gameObject.activeSelf;
-                    sb.AppendLine("  " + SlotLabels[s].PadRight(8) + (item != null ? Short(item) : (bool)((MethodInfo)Api("HintShown")).Invoke(null, new object[] { s }) ? "(hint)" : "(empty)")
+                    sb.AppendLine("  " + SlotLabels[s].PadRight(8) + (item != null ? Short(item) : (bool)Invoke("HintShown", s) ? "(hint)" : "(empty)")
                         + (cell != null && cell.m_amount.enabled ? " [" + cell.m_amount.text + "]" : "")
-                        + " text=\"" + ((MethodInfo)Api("CellText")).Invoke(null, new object[] { s }) + "\" topic=\"" + ((MethodInfo)Api("TooltipTopic")).Invoke(null, new object[] { s }) + "\""
+                        + " text=\"" + Invoke("CellText", s) + "\" topic=\"" + Invoke("TooltipTopic", s) + "\""
                         + (mark ? " (lock mark)" : ""));
                 }
                 var note = panel.Find("BaggiNote")?.GetComponent<TMP_Text>();
