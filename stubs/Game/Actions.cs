@@ -91,7 +91,7 @@ namespace StandIn
 
         private static string PressButton(Button b)
         {
-            if (b == null || !b.gameObject.activeInHierarchy) return "That button is not shown.";
+            if (b == null || !b.gameObject.activeInHierarchy || !InventoryGui.IsVisible()) return "That button is not shown.";
             b.onClick.Invoke();
             return "";
         }

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public class Object
     {
-        public string name = "";
+        public virtual string name { get; set; } = "";
         internal bool destroyed;
 
         private static bool Dead(Object o) => ReferenceEquals(o, null) || o.destroyed;
@@ -52,7 +52,6 @@ namespace UnityEngine
             {
                 var clone = (Component)Activator.CreateInstance(c.GetType(), true);
                 clone.gameObject = go;
-                clone.name = c.name;
                 go.components.Add(clone);
                 map[c] = clone;
             }
@@ -167,6 +166,8 @@ namespace UnityEngine
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
+        /// <summary>A component's name is its game object's.</summary>
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         public Transform transform => gameObject.transform;
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentInChildren<T>(includeInactive);

@@ -21,6 +21,8 @@ public class InventoryGui : MonoBehaviour
     public Button m_stackAllButton, m_craftButton;
     public TMP_Text m_armor, m_weight;
     public Container m_currentContainer;
+    /// <summary>The frame after Hide(), in which the window starts to close and IsVisible() still answers true.</summary>
+    private int m_closingFrame = -1;
 
     public GameObject m_dragGo;
     public ItemDrop.ItemData m_dragItem;
@@ -40,7 +42,7 @@ public class InventoryGui : MonoBehaviour
         m_stackAllButton.onClick.AddListener(OnStackAll);
     }
 
-    public static bool IsVisible() => instance != null && instance.m_animator.GetBool("visible");
+    public static bool IsVisible() => instance != null && (instance.m_animator.GetBool("visible") || Time.frameCount == instance.m_closingFrame);
 
     public void Show(Container container)
     {
@@ -55,6 +57,7 @@ public class InventoryGui : MonoBehaviour
         m_splitItem = null;
         if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
+        if (m_animator.GetBool("visible")) m_closingFrame = Time.frameCount + 1;
         m_animator.SetBool("visible", false);
     }
 
@@ -65,7 +68,7 @@ public class InventoryGui : MonoBehaviour
     private void Update()
     {
         float left = m_animator.TransitionLeft;
-        float shown = IsVisible() ? 1f - left : left;
+        float shown = m_animator.GetBool("visible") ? 1f - left : left;
         m_inventoryRoot.anchoredPosition = new Vector2(0f, shown > 0f ? 80f * (1f - shown) : 2000f);
         m_inventoryRoot.GetComponent<CanvasGroup>().alpha = shown;
         Player player = Player.m_localPlayer;

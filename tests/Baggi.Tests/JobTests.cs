@@ -78,7 +78,10 @@ namespace Baggi.Tests
             Assert.DoesNotContain("not shown", After(o, "chestsort"));
             // The next start recalls the spot from the cache file.
             g.Configure("PanelOffsetX", "0");
-            Assert.Contains("PanelRecalled = True", g.Play("", "open", "call PanelRecalled"));
+            o = g.Play("", "open", "call PanelRecalled", "close", "chest mine 7 5", "call PanelRecalled");
+            Assert.Contains("PanelRecalled = True", After(o, "call PanelRecalled"));
+            // A layout never seen is placed afresh, not recalled.
+            Assert.Contains("PanelRecalled = False", After(o, "call PanelRecalled", 2));
 
             using var small = new GameRun();
             o = small.Play("--screen 800x1080", "open", "call PanelPlacement", "chest mine 8 4", "call PanelPlacement");
@@ -278,7 +281,8 @@ namespace Baggi.Tests
                 "call SlotPosition 7", "call ToggleLock 0 10", "call IsLocked 0 10", "open", "call DragFromSlot 0", "call DropDragOnSlot 6",
                 "call SlotItem 6", "call QuickMoveFromSlot 6", "call SortBag", "call Release", "call PanelBuilt", "call PanelScreenRect",
                 "call BagScreenRect", "call IconScreenRect 0", "call TooltipTopic 1", "call HintShown 1", "call PanelPlacement", "call QuickBarShown",
-                "call PanelBackingShown", "call PanelInheritedAlpha", "call RecipeRowsScreenRect", "call ChestGridRects", "call CellBoundsProblem");
+                "call PanelBackingShown", "call PanelInheritedAlpha", "call RecipeRowsScreenRect", "call ChestGridRects", "call CellBoundsProblem",
+                "set Keys.QuickSlot2 RightControl", "call CellBoundsProblem");
             Assert.Contains("IsActive = True", o);
             Assert.Contains("IsStorageOn = True", o);
             Assert.Contains("SlotItem = HelmetLeather (worn)", o);
@@ -301,6 +305,7 @@ namespace Baggi.Tests
             Assert.Contains("RecipeRowsScreenRect = [50, 400, 300, 560]", o);
             Assert.Contains("ChestGridRects = [645, 365, 560, 280, 645, 365, 560, 280, 645, 365, 560, 280]", o);
             Assert.Contains("CellBoundsProblem = \n", o);
+            Assert.Contains("CellBoundsProblem = Quick2 binding \"RightControl\" over by", After(o, "call CellBoundsProblem", 2));
         }
     }
 }
