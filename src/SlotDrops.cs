@@ -122,15 +122,15 @@ namespace PeldeBex.Baggi
                 return false;
             }
 
-            TakeOff(player, drag);
-
-            // A swap from a slot cell into another inventory is refused, as it is in the bag.
+            // A swap from a slot cell into another inventory is refused, as it is in the bag,
+            // before anything comes off.
             if (Slots.IsAtSlot(drag) && WouldSwap(drag, amount, occupant))
             {
                 Slots.Tell("Put it on an empty cell");
                 return false;
             }
 
+            TakeOff(player, drag);
             return true;
         }
 
