@@ -54,6 +54,14 @@ namespace PeldeBex.Baggi
         /// <summary>One icon per gear slot off the database, preferred sprites winning, then cut into silhouettes.</summary>
         private static void Build(ObjectDB db)
         {
+            // The silhouettes cut from the old database are destroyed with their textures; an
+            // uncut icon is the game's own and stays.
+            foreach (var old in _sprites.Values)
+                if (old != null && old.name.EndsWith(" (Baggi hint)"))
+                {
+                    UnityEngine.Object.Destroy(old.texture);
+                    UnityEngine.Object.Destroy(old);
+                }
             _sprites.Clear();
             var icons = new Dictionary<Slot, Sprite>();    // first working icon seen for each slot
             foreach (var gameObject in db.m_items)
