@@ -12,7 +12,7 @@ namespace PeldeBex.Baggi
     [BepInPlugin(Guid, Name, Version)]
     public sealed class Plugin : BaseUnityPlugin
     {
-        private const string Guid = "com.garletor.peldebex.baggi";
+        private const string Guid = Names.Guid;
         private const string Name = "PeldeBex Baggi";
         private const string Version = "1.0.0";
 
@@ -91,7 +91,7 @@ namespace PeldeBex.Baggi
             // StorageOn, so a failed storage group does nothing there.
             Active = true;
 
-            Storage = PatchGroup.Apply(Mod, "gear slot storage", StoragePatches.All);
+            Storage = PatchGroup.Apply(Mod, Names.StorageGroup, StoragePatches.All);
 
             if (!Storage.Applied)
             {
@@ -100,8 +100,8 @@ namespace PeldeBex.Baggi
             }
 
             // Locks and the stack guard are applied whether or not storage succeeded.
-            Locks = PatchGroup.Apply(Mod, "item locking", LockPatches.All);
-            StackLocks = PatchGroup.Apply(Mod, "the Place stacks guard", new[] { typeof(StackLockPatch.SkipLocked) });
+            Locks = PatchGroup.Apply(Mod, Names.LocksGroup, LockPatches.All);
+            StackLocks = PatchGroup.Apply(Mod, Names.StackLocksGroup, new[] { typeof(StackLockPatch.SkipLocked) });
 
             // The key labels are drawn on the slot panel and on the quick bar, so a changed key
             // rebuilds both.

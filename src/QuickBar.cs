@@ -44,7 +44,7 @@ namespace PeldeBex.Baggi
 
             float step = bar.m_elementSpace;
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SlotLayout.QuickCount; i++)
             {
                 var go = UnityEngine.Object.Instantiate(bar.m_elementPrefab, _root.transform);
                 // Tiles start eight element spaces in, plus a quarter step. Example: a step of 70
@@ -98,7 +98,7 @@ namespace PeldeBex.Baggi
 
             var inv = player.GetInventory();
 
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < SlotLayout.QuickCount; i++)
             {
                 var el = _els[i];
                 var item = Slots.ItemIn(inv, Quick[i]);

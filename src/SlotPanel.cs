@@ -685,7 +685,7 @@ namespace PeldeBex.Baggi
                 if (!System.IO.File.Exists(file)) return;
                 // A corrupt or hostile file must not stall startup nor feed unbounded state in:
                 // cap the size, then the count, and stop trusting the file after one read error.
-                if (new System.IO.FileInfo(file).Length > 65536)
+                if (new System.IO.FileInfo(file).Length > RestLayouts.MaxFileBytes)
                 {
                     _restFileBad = true;
                     Log.Debug("The panel's resting-spot file is too large; it is ignored.");
@@ -697,7 +697,7 @@ namespace PeldeBex.Baggi
                     if (!RestLayouts.TryParse(line, out string key, out RestSpot spot)) continue;
                     if (!key.StartsWith(pre, StringComparison.Ordinal)) continue; // another game build's
                     // At most 200 spots are taken in; later lines are dropped.
-                    if (RestSpots.Count >= 200) break;
+                    if (RestSpots.Count >= RestLayouts.MaxEntries) break;
                     RestSpots[key] = spot;
                 }
             }
@@ -726,7 +726,7 @@ namespace PeldeBex.Baggi
             // An unchanged spot needs no write.
             if (RestSpots.TryGetValue(key, out RestSpot old) && RestLayouts.Same(old, spot)) return;
             // A new layout is dropped once 200 are known; known layouts still update.
-            if (!RestSpots.ContainsKey(key) && RestSpots.Count >= 200) return;
+            if (!RestSpots.ContainsKey(key) && RestSpots.Count >= RestLayouts.MaxEntries) return;
             RestSpots[key] = spot;
             // After any read or write failure, spots live only in memory.
             if (_restFileBad) return;

@@ -49,7 +49,7 @@ namespace PeldeBex.Baggi
                 // A missing dictionary and a missing key both read as no tag, which is the state
                 // RestoreFromTags skips.
                 string value;
-                if (Data.m_customData == null || !Data.m_customData.TryGetValue("com.garletor.peldebex.baggi.slot", out value))
+                if (Data.m_customData == null || !Data.m_customData.TryGetValue(Names.SlotTagKey, out value))
                 {
                     return null;
                 }
@@ -63,8 +63,8 @@ namespace PeldeBex.Baggi
                 {
                     Data.m_customData = new Dictionary<string, string>();
                 }
-                if (value == null) Data.m_customData.Remove("com.garletor.peldebex.baggi.slot");
-                else Data.m_customData["com.garletor.peldebex.baggi.slot"] = value;
+                if (value == null) Data.m_customData.Remove(Names.SlotTagKey);
+                else Data.m_customData[Names.SlotTagKey] = value;
             }
         }
     }
@@ -108,7 +108,7 @@ namespace PeldeBex.Baggi
         public static bool Fits(Inventory inv)
         {
             // A null inventory does not fit.
-            return inv != null && inv.GetWidth() >= 6 && inv.GetHeight() <= 9;
+            return inv != null && inv.GetWidth() >= SlotLayout.MinWidth && inv.GetHeight() <= 9;
         }
 
         public static List<IPlaced> Wrap(Inventory inv)
