@@ -210,9 +210,9 @@ namespace PeldeBex.Baggi
             catch { }
 
             // Slots.Release returns how many items did not fit, as ReleaseCommand also reads it.
-            int moved = Slots.Release(player.GetInventory());
-            if (moved > 0)
-                Log.Warning(moved + " slot item(s) did not fit in the bag; they stay below it and the game drops them at your feet when you next spawn.");
+            int left = Slots.Release(player.GetInventory());
+            if (left > 0)
+                Log.Warning(left + " slot item(s) did not fit in the bag; they stay below it and the game drops them at your feet when you next spawn.");
 
             // Later character loads this session also empty the slots.
             ApplyRelease();

@@ -66,18 +66,18 @@ namespace PeldeBex.Baggi
             var icons = new Dictionary<Slot, Sprite>();    // first working icon seen for each slot
             foreach (var gameObject in db.m_items)
             {
-                var icon = (gameObject != null ? gameObject.GetComponent<ItemDrop>() : null)?.m_itemData?.m_shared;
-                if (icon == null || icon.m_icons == null || icon.m_icons.Length == 0 || icon.m_icons[0] == null)
+                var shared = (gameObject != null ? gameObject.GetComponent<ItemDrop>() : null)?.m_itemData?.m_shared;
+                if (shared == null || shared.m_icons == null || shared.m_icons.Length == 0 || shared.m_icons[0] == null)
                     continue;
-                var slot = SlotLayout.GearSlotFor(icon.m_itemType.ToString());
+                var slot = SlotLayout.GearSlotFor(shared.m_itemType.ToString());
                 if (slot == Slot.None)
                     continue;
                 // A named preference overwrites the slot, while the first-seen icon is still
                 // recorded below as a fallback.
                 if (Preferred.TryGetValue(slot, out var wanted) && gameObject.name == wanted)
-                    _sprites[slot] = icon.m_icons[0];
+                    _sprites[slot] = shared.m_icons[0];
                 if (!icons.ContainsKey(slot))
-                    icons[slot] = icon.m_icons[0];
+                    icons[slot] = shared.m_icons[0];
             }
 
             // Whatever named preference a slot is missing falls back to whichever icon the sweep found first.

@@ -310,15 +310,15 @@ namespace PeldeBex.Baggi
             _root.pivot = new Vector2(0f, 1f);
             float pad = 12f;
             Button stackAll = gui.m_stackAllButton;
-            var sortRT0 = (RectTransform)stackAll.transform;
+            var stackAllRT = (RectTransform)stackAll.transform;
             _space = space;
             _pad = pad;
-            RectTransform btnRectPart = sortRT0;
+            RectTransform btnRectPart = stackAllRT;
             // A rect of 1 or less means the button has not been laid out yet, and 30 by 100 are
             // used instead. The width is capped at three cells so the button fits the Block shape:
             // with S = 30, a 100-wide button shrinks to 90.
-            _buttonH = btnRectPart.rect.height > 1f ? sortRT0.rect.height : 30f;
-            _buttonW = Mathf.Min(sortRT0.rect.width > 1f ? sortRT0.rect.width : 100f, 3f * space);
+            _buttonH = btnRectPart.rect.height > 1f ? stackAllRT.rect.height : 30f;
+            _buttonW = Mathf.Min(stackAllRT.rect.width > 1f ? stackAllRT.rect.width : 100f, 3f * space);
 
             _root.localPosition = Vector3.zero;
 
@@ -390,9 +390,9 @@ namespace PeldeBex.Baggi
                     rt.anchorMax = new Vector2(0f, 1f);
                     rt.pivot = new Vector2(0f, 1f);
 
-                    var inv = go.GetComponent<InventoryElement>();
+                    var cellElement = go.GetComponent<InventoryElement>();
                     // Column and row within Layout.
-                    inv.Initialize(col, row);
+                    cellElement.Initialize(col, row);
 
                     // The binding text shows each quick slot's key; the gear cells hide it.
                     var binding = go.transform.Find("binding")?.GetComponent<TMP_Text>();
@@ -444,7 +444,7 @@ namespace PeldeBex.Baggi
                     fillRT.sizeDelta = new Vector2(space - 4f, space - 4f);
 
                     // Cells are added row by row, in Layout order.
-                    _cells.Add(new Cell { Slot = slot, Element = inv, Go = go });
+                    _cells.Add(new Cell { Slot = slot, Element = cellElement, Go = go });
                 }
             }
 
@@ -476,14 +476,14 @@ namespace PeldeBex.Baggi
             // The chest's Sort button goes just under the game's stack-all button.
             SortChestButton = MakeButton(gui, gui.m_stackAllButton.transform.parent, "Sort", () => Sorting.SortContainer());
             var sortChestRT = (RectTransform)SortChestButton.transform;
-            sortChestRT.anchorMin = sortRT0.anchorMin;
-            sortChestRT.anchorMax = sortRT0.anchorMax;
-            sortChestRT.pivot = sortRT0.pivot;
+            sortChestRT.anchorMin = stackAllRT.anchorMin;
+            sortChestRT.anchorMax = stackAllRT.anchorMax;
+            sortChestRT.pivot = stackAllRT.pivot;
             // 6px clear under the stack-all button's own rect.
-            Vector2 anchored = sortRT0.anchoredPosition;
+            Vector2 anchored = stackAllRT.anchoredPosition;
             // The pivots are equal, so a 30-unit-high stack-all button puts this one 36 units
             // lower.
-            sortChestRT.anchoredPosition = anchored + new Vector2(0f, -(sortRT0.rect.height + 6f));
+            sortChestRT.anchoredPosition = anchored + new Vector2(0f, -(stackAllRT.rect.height + 6f));
 
             // Set last, so Built stays false for this gui if any step above throws.
             _builtFor = gui;
@@ -815,11 +815,11 @@ namespace PeldeBex.Baggi
             {
                 if (!Shows(gui, part)) continue;
                 // The text's parent group, or the text itself when that parent is the bag panel.
-                RectTransform part_rt = part.transform.parent as RectTransform;
+                RectTransform partRT = part.transform.parent as RectTransform;
                 // The parent covers the whole group around the text. The text alone is used when
                 // it has no RectTransform parent or its parent is the bag panel itself.
-                if (part_rt == null || part_rt == gui.m_player) part_rt = part.rectTransform;
-                r = Union(r, ScreenRect(part_rt, cam));
+                if (partRT == null || partRT == gui.m_player) partRT = part.rectTransform;
+                r = Union(r, ScreenRect(partRT, cam));
             }
             return r;
         }

@@ -418,17 +418,17 @@ namespace PeldeBex.Baggi
         public static int ReleaseAll(IList<IPlaced> items, int width, int height)
         {
             // This counts items that stay in a slot, not items moved out.
-            int released = 0;
+            int left = 0;
             foreach (Slot slot in SlotLayout.All)
             {
                 IPlaced item = At(items, slot);
                 if (item == null) continue;
                 Cell spot = FindFree(items, width, height, false);
-                if (spot == null) { released++; continue; }
+                if (spot == null) { left++; continue; }
                 item.X = spot.X;
                 item.Y = spot.Y;
             }
-            return released;
+            return left;
         }
     }
 }

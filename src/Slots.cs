@@ -193,9 +193,9 @@ namespace PeldeBex.Baggi
             if (inv == null) return 0;
             // This returns the count that found no free cell. The change notice goes out even when
             // nothing moved.
-            int released = SlotRules.ReleaseAll(Wrap(inv), inv.GetWidth(), inv.GetHeight());
+            int left = SlotRules.ReleaseAll(Wrap(inv), inv.GetWidth(), inv.GetHeight());
             Changed(inv);
-            return released;
+            return left;
         }
     }
 }
