@@ -206,15 +206,14 @@ namespace PeldeBex.Baggi
                     if (inv == null)
                         return;
                     int width = inv.GetWidth();
-                    HashSet<int> keys = Locked;
-                    keys.Clear();
+                    Locked.Clear();
                     foreach (ItemDrop.ItemData item in inv.GetAllItems())
                         if (item.m_gridPos.x >= 0 && item.m_gridPos.x < width && item.m_gridPos.y >= 0
                             && LockData.IsLocked(item.m_customData))
-                            keys.Add(item.m_gridPos.y * width + item.m_gridPos.x);
+                            Locked.Add(item.m_gridPos.y * width + item.m_gridPos.x);
                     List<InventoryElement> elements = __instance.m_elements;
                     for (int i = 0; i < elements.Count; i++)
-                        LockMark.Show(elements[i], keys.Contains(i));
+                        LockMark.Show(elements[i], Locked.Contains(i));
                     // A successful draw resets the failure streak.
                     Faults.Worked("Lock marks");
                 }

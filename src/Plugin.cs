@@ -128,7 +128,7 @@ namespace PeldeBex.Baggi
         private static void ApplyRelease()
         {
             if (Release == null)
-                Release = PatchGroup.Apply(new ModInfo(Guid, Name, Version), "returning slot items to the bag",
+                Release = PatchGroup.Apply(Mod, "returning slot items to the bag",
                     new[] { typeof(ReleaseOnLoad) });
         }
 

@@ -308,16 +308,13 @@ namespace PeldeBex.Baggi
             // Top-left pivot: every later position, for cells and for placements alike, names the
             // panel's top-left corner.
             _root.pivot = new Vector2(0f, 1f);
-            float pad = 12f;
-            Button stackAll = gui.m_stackAllButton;
-            var stackAllRT = (RectTransform)stackAll.transform;
+            var stackAllRT = (RectTransform)gui.m_stackAllButton.transform;
             _space = space;
-            _pad = pad;
-            RectTransform btnRectPart = stackAllRT;
+            _pad = 12f;
             // A rect of 1 or less means the button has not been laid out yet, and 30 by 100 are
             // used instead. The width is capped at three cells so the button fits the Block shape:
             // with S = 30, a 100-wide button shrinks to 90.
-            _buttonH = btnRectPart.rect.height > 1f ? stackAllRT.rect.height : 30f;
+            _buttonH = stackAllRT.rect.height > 1f ? stackAllRT.rect.height : 30f;
             _buttonW = Mathf.Min(stackAllRT.rect.width > 1f ? stackAllRT.rect.width : 100f, 3f * space);
 
             _root.localPosition = Vector3.zero;
@@ -479,11 +476,9 @@ namespace PeldeBex.Baggi
             sortChestRT.anchorMin = stackAllRT.anchorMin;
             sortChestRT.anchorMax = stackAllRT.anchorMax;
             sortChestRT.pivot = stackAllRT.pivot;
-            // 6px clear under the stack-all button's own rect.
-            Vector2 anchored = stackAllRT.anchoredPosition;
-            // The pivots are equal, so a 30-unit-high stack-all button puts this one 36 units
-            // lower.
-            sortChestRT.anchoredPosition = anchored + new Vector2(0f, -(stackAllRT.rect.height + 6f));
+            // 6px clear under the stack-all button's own rect. The pivots are equal, so a
+            // 30-unit-high stack-all button puts this one 36 units lower.
+            sortChestRT.anchoredPosition = stackAllRT.anchoredPosition + new Vector2(0f, -(stackAllRT.rect.height + 6f));
 
             // Set last, so Built stays false for this gui if any step above throws.
             _builtFor = gui;
@@ -655,7 +650,7 @@ namespace PeldeBex.Baggi
             var config = Plugin.Cfg;
             return RestLayouts.Key(Versions(), Screen.width, Screen.height,
                 rootCanvas != null ? rootCanvas.scaleFactor : 1f,
-                chest, (object)cInv != null ? cInv.GetWidth() : 0, (object)cInv != null ? cInv.GetHeight() : 0,
+                chest, cInv != null ? cInv.GetWidth() : 0, cInv != null ? cInv.GetHeight() : 0,
                 config != null ? config.PanelOffsetX.Value : 0f, config != null ? config.PanelOffsetY.Value : 0f);
         }
 
@@ -1140,7 +1135,7 @@ namespace PeldeBex.Baggi
                     break;
                 }
             }
-            Rect rowsR = ScreenRect(clip != null ? (RectTransform)clip : list, cam);
+            Rect rowsR = ScreenRect(clip != null ? clip : list, cam);
             Rect visible = Rect.MinMaxRect(Mathf.Max(rowsR.xMin, panelR.xMin), Mathf.Max(rowsR.yMin, panelR.yMin),
                 Mathf.Min(rowsR.xMax, panelR.xMax), Mathf.Min(rowsR.yMax, panelR.yMax));
             // Null when the rows lie wholly outside the crafting panel.
@@ -1304,9 +1299,7 @@ namespace PeldeBex.Baggi
             KeepDragAndTooltipAbove(gui);
 
             Inventory inv = player.GetInventory();
-            ItemDrop.ItemData dragItem = gui.m_dragItem;
-
-            ItemDrop.ItemData drag = dragItem;
+            ItemDrop.ItemData drag = gui.m_dragItem;
             foreach (Cell c in _cells)
             {
                 InventoryElement e = c.Element;

@@ -184,8 +184,7 @@ namespace PeldeBex.Baggi
             foreach (SortEntry e in movable)
             {
                 int take;
-                bool known = share.TryGetValue(e.Id, out take);
-                if (!known) take = e.Stack;
+                if (!share.TryGetValue(e.Id, out take)) take = e.Stack;
                 // A zero share keeps its old position, and the caller removes the item.
                 if (take == 0)
                 {
